@@ -21,9 +21,9 @@ namespace Evritra.Vantage.Installer
             {
                 // A missing key, a missing "Version" value or a read failure all give 0, so in
                 // those cases the PowerChecker setting is written rather than deleted.
-                if (GetEfficiencyOptimzierVersion() < 2)
+                if (GetEfficiencyOptimizerVersion() < 2)
                 {
-                    SetEfficiencyOptimzierRegistry();
+                    SetEfficiencyOptimizerRegistry();
                 }
                 else
                 {
@@ -133,7 +133,7 @@ namespace Evritra.Vantage.Installer
             return bRet;
         }
 
-        private UInt32 GetEfficiencyOptimzierVersion()
+        private UInt32 GetEfficiencyOptimizerVersion()
         {
             UInt32 bRet = 0;
             RegistryKey EfficiencyOptimizerVersionKey = null;
@@ -163,7 +163,7 @@ namespace Evritra.Vantage.Installer
             return bRet;
         }
 
-        private void SetEfficiencyOptimzierRegistry()
+        private void SetEfficiencyOptimizerRegistry()
         {
             const string EfficiencyOptimizerVersionPath = @"SOFTWARE\Evritra\VantageService\AddinData\ThinkSmartSenseAddin\ITS\PowerChecker";
             RegistryKey EfficiencyOptimizerVersionKey = null;
