@@ -264,8 +264,8 @@ namespace Evritra.Vantage.Installer
         private void EnableUltraSoundHPD()
         {
             RegistryKey SPHDKey = null;
-            RegistryKey ThinkSmartViewBatteryKey = null;
-            RegistryKey ThinkSmartBatteryKey = null;
+            RegistryKey OnBatteryKey = null;
+            RegistryKey PluggedInKey = null;
 
             try
             {
@@ -280,18 +280,18 @@ namespace Evritra.Vantage.Installer
                 // Opening for write needs rights on HKLM; if that throws, the catch skips the
                 // remaining key, so a failure on the OnBattery key also leaves PluggedIn
                 // untouched.
-                ThinkSmartViewBatteryKey = SPHDKey.OpenSubKey(@"SOFTWARE\Elliptic Labs\Virtual Lock Sensor\UserSettings\OnBattery", true);
+                OnBatteryKey = SPHDKey.OpenSubKey(@"SOFTWARE\Elliptic Labs\Virtual Lock Sensor\UserSettings\OnBattery", true);
                 // A missing subkey is skipped rather than created, so the sensor settings are only
                 // set back where they already exist.
-                if (ThinkSmartViewBatteryKey != null)
+                if (OnBatteryKey != null)
                 {
-                    ThinkSmartViewBatteryKey.SetValue("Enable", 1, RegistryValueKind.DWord);
+                    OnBatteryKey.SetValue("Enable", 1, RegistryValueKind.DWord);
                 }
 
-                ThinkSmartBatteryKey = SPHDKey.OpenSubKey(@"SOFTWARE\Elliptic Labs\Virtual Lock Sensor\UserSettings\PluggedIn", true);
-                if (ThinkSmartBatteryKey != null)
+                PluggedInKey = SPHDKey.OpenSubKey(@"SOFTWARE\Elliptic Labs\Virtual Lock Sensor\UserSettings\PluggedIn", true);
+                if (PluggedInKey != null)
                 {
-                    ThinkSmartBatteryKey.SetValue("Enable", 1, RegistryValueKind.DWord);
+                    PluggedInKey.SetValue("Enable", 1, RegistryValueKind.DWord);
                 }
             }
             catch
@@ -301,14 +301,14 @@ namespace Evritra.Vantage.Installer
             finally
             {
                 // Subkeys are closed before the base key they were opened from.
-                if (ThinkSmartViewBatteryKey != null)
+                if (OnBatteryKey != null)
                 {
-                    ThinkSmartViewBatteryKey.Close();
+                    OnBatteryKey.Close();
                 }
 
-                if (ThinkSmartBatteryKey != null)
+                if (PluggedInKey != null)
                 {
-                    ThinkSmartBatteryKey.Close();
+                    PluggedInKey.Close();
                 }
 
                 if (SPHDKey != null)
