@@ -165,22 +165,22 @@ namespace Evritra.Vantage.Installer
 
         private void SetEfficiencyOptimizerRegistry()
         {
-            const string EfficiencyOptimizerVersionPath = @"SOFTWARE\Evritra\VantageService\AddinData\ThinkSmartSenseAddin\ITS\PowerChecker";
-            RegistryKey EfficiencyOptimizerVersionKey = null;
+            const string PowerCheckerPath = @"SOFTWARE\Evritra\VantageService\AddinData\ThinkSmartSenseAddin\ITS\PowerChecker";
+            RegistryKey PowerCheckerKey = null;
 
             try
             {
-                EfficiencyOptimizerVersionKey = Registry.CurrentUser.CreateSubKey(EfficiencyOptimizerVersionPath, true);
-                if (EfficiencyOptimizerVersionKey == null)
+                PowerCheckerKey = Registry.CurrentUser.CreateSubKey(PowerCheckerPath, true);
+                if (PowerCheckerKey == null)
                 {
                     return;
                 }
 
                 // The default of 1 is written only when "CurrentSetting" is absent, so a value the
                 // user or service already chose survives a reinstall or upgrade.
-                if (EfficiencyOptimizerVersionKey.GetValueNames().Contains("CurrentSetting") == false)
+                if (PowerCheckerKey.GetValueNames().Contains("CurrentSetting") == false)
                 {
-                    EfficiencyOptimizerVersionKey.SetValue("CurrentSetting", 1);
+                    PowerCheckerKey.SetValue("CurrentSetting", 1);
                 }
             }
             catch
@@ -189,9 +189,9 @@ namespace Evritra.Vantage.Installer
             }
             finally
             {
-                if (EfficiencyOptimizerVersionKey != null)
+                if (PowerCheckerKey != null)
                 {
-                    EfficiencyOptimizerVersionKey.Close();
+                    PowerCheckerKey.Close();
                 }
             }
         }
@@ -351,20 +351,20 @@ namespace Evritra.Vantage.Installer
 
         private void DeleteEfficiencyOptimizerRegistry()
         {
-            RegistryKey ThinkSmartSenseAddinKey = null;
-            const string AddinRegistryPath = @"SOFTWARE\Evritra\VantageService\AddinData\ThinkSmartSenseAddin\ITS";
+            RegistryKey ITSKey = null;
+            const string ITSRegistryPath = @"SOFTWARE\Evritra\VantageService\AddinData\ThinkSmartSenseAddin\ITS";
 
             try
             {
-                ThinkSmartSenseAddinKey = Registry.CurrentUser.OpenSubKey(AddinRegistryPath, true);
-                if (ThinkSmartSenseAddinKey == null)
+                ITSKey = Registry.CurrentUser.OpenSubKey(ITSRegistryPath, true);
+                if (ITSKey == null)
                 {
                     return;
                 }
 
                 // With false, an absent PowerChecker key is ignored; DeleteSubKey still throws if
                 // the key has subkeys, and the catch swallows that.
-                ThinkSmartSenseAddinKey.DeleteSubKey("PowerChecker", false);
+                ITSKey.DeleteSubKey("PowerChecker", false);
             }
             catch
             {
@@ -372,9 +372,9 @@ namespace Evritra.Vantage.Installer
             }
             finally
             {
-                if (ThinkSmartSenseAddinKey != null)
+                if (ITSKey != null)
                 {
-                    ThinkSmartSenseAddinKey.Close();
+                    ITSKey.Close();
                 }
             }
         }
